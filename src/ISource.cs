@@ -1,0 +1,12 @@
+using System;
+using System.Security.Cryptography;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace EvmeVan.Launcher {
+public interface ISource {
+  string Name { get; }
+  string GetText(string rel);
+  void GetFile(string rel, string dest, long size, Action<long> progress);
+}
+}
