@@ -266,7 +266,7 @@ namespace EvmeVan.Launcher {
             var tmp = Path.Combine(Program.LauncherDir, "Launcher.new.exe");
             if (File.Exists(tmp)) File.Delete(tmp);
             src.GetFile(m.Launcher.Path, tmp, m.Launcher.Size, null);
-            if (Cdc.HashFile(tmp) != m.Launcher.Sha256) { File.Delete(tmp); SetStatus("The new launcher did not match its hash; keeping this one."); return; }
+            if (Cdc.HashFile(tmp, false, null, null, null) != m.Launcher.Sha256) { File.Delete(tmp); SetStatus("The new launcher did not match its hash; keeping this one."); return; }
             Process.Start(tmp, "--replace \"" + Program.InstalledExe + "\" --pid " + Process.GetCurrentProcess().Id);
             Ui(() => Close());
         }
