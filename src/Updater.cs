@@ -26,7 +26,7 @@ namespace EvmeVan.Launcher
         private static string Under(string dir, string rel)
         {
             var p = Path.Combine(dir, rel);
-            var baseFull = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            var baseFull = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             if (!Path.GetFullPath(p).StartsWith(baseFull, StringComparison.OrdinalIgnoreCase))
                 throw new UpdateException("path outside the install folder: " + rel);
             return p;
