@@ -1,0 +1,1 @@
+echo Host %1 >> started.txt

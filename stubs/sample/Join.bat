@@ -1,0 +1,1 @@
+echo Join %1 >> started.txt

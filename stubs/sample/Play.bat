@@ -1,0 +1,1 @@
+echo Play %1 >> started.txt
