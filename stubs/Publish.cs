@@ -8,7 +8,7 @@ using System;
 using System.IO;
 using EvmeVan.Launcher;
 
-static class Publish
+public static class Publish
 {
     static void Main(string[] args)
     {
