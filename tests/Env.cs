@@ -9,8 +9,8 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// What the tests share: a root of their own for Program (EVMEVAN_ROOT is read once), sample game
-// folders, and a way to open MainForm and wait on it.
+// What the tests share: sample game folders, Program's root (EVMEVAN_ROOT, a folder of the tests'
+// own that test.sh gives), and a way to open MainForm and wait on it.
 static class Env
 {
     public static readonly string Temp = Path.Combine(Path.GetTempPath(), "evmevan-tests-" + Process.GetCurrentProcess().Id);
@@ -18,7 +18,6 @@ static class Env
 
     static Env()
     {
-        Environment.SetEnvironmentVariable("EVMEVAN_ROOT", Path.Combine(Temp, "root"));
         Repo = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(Repo, "stubs"))) Repo = Path.GetDirectoryName(Repo.TrimEnd('/'));
     }
@@ -26,6 +25,7 @@ static class Env
     // Program's root, emptied; server.txt in it names the given servers.
     public static string Reset(params string[] servers)
     {
+        Assert.StartsWith(Path.GetTempPath(), Program.Root);
         KillUnder(Program.Root);
         if (Directory.Exists(Program.Root)) Directory.Delete(Program.Root, true);
         Directory.CreateDirectory(Program.LauncherDir);

@@ -112,15 +112,14 @@ public class MainFormTests
 
         m.Launcher.Sha256 = good;
         m.Save(Path.Combine(server, "manifest.json"));
-        var f = new MainForm();
-        f.Show();
-        Assert.True(Env.Pump(() => f.IsDisposed));
-        Assert.Equal(good, Cdc.HashFile(newExe, false, null, null, null));
-        // The new copy waits for this process, which goes on, so it takes over after its wait.
-        m.Launcher = null;
-        m.Save(Path.Combine(server, "manifest.json"));
         try
         {
+            var f = new MainForm();
+            f.Show();
+            Assert.True(Env.Pump(() => f.IsDisposed));
+            // The new copy replaces the installed one and starts it; that one finds no newer launcher.
+            m.Launcher = null;
+            m.Save(Path.Combine(server, "manifest.json"));
             Assert.True(Env.Pump(() => File.Exists(Program.InstalledExe) && !File.Exists(newExe)
                 && File.ReadAllText(Path.Combine(Program.Root, "logs", "launcher.log")).Contains("Ready: build 1."), 60));
             Assert.Equal(good, Cdc.HashFile(Program.InstalledExe, false, null, null, null));
