@@ -4,5 +4,7 @@ set -e
 cd "$(dirname "$0")"
 mkdir -p stubs/bin
 gcc -shared -fPIC -o stubs/bin/libkernel32.so stubs/kernel32.c
-export EVMEVAN_ROOT=$(mktemp -d) MONO_IOMAP=all LD_PRELOAD=$PWD/stubs/bin/libkernel32.so PATH=$PWD/stubs:$PATH
+export TMPDIR=$(mktemp -d)
+trap 'rm -rf "$TMPDIR"' EXIT
+export EVMEVAN_ROOT=$TMPDIR/root MONO_IOMAP=all LD_PRELOAD=$PWD/stubs/bin/libkernel32.so PATH=$PWD/stubs:$PATH
 xvfb-run -a -s "-screen 0 800x600x24" dotnet test tests
