@@ -17,6 +17,7 @@ public static class Publish
 
     public static Manifest Run(string game, int build, string server, string launcherExe, string launcherVersion)
     {
+        Directory.CreateDirectory(server);
         var m = Manifest.Scan(game, (f, c, buf, off) =>
         {
             var p = Path.Combine(server, "chunks", c.Hash.Substring(0, 2), c.Hash);
@@ -38,7 +39,6 @@ public static class Publish
             m.Launcher = new LauncherInfo { Version = launcherVersion, Path = "Launcher.exe", Size = new FileInfo(launcherExe).Length,
                 Sha256 = Cdc.HashFile(launcherExe, false, null, null, null) };
         }
-        Directory.CreateDirectory(server);
         m.Save(Path.Combine(server, "manifest.json"));
         return m;
     }
