@@ -23,14 +23,13 @@ static class Env
     }
 
     // Program's root, emptied; server.txt in it names the given servers.
-    public static string Reset(params string[] servers)
+    public static void Reset(params string[] servers)
     {
         Assert.StartsWith(Path.GetTempPath(), Program.Root);
         KillUnder(Program.Root);
         if (Directory.Exists(Program.Root)) Directory.Delete(Program.Root, true);
         Directory.CreateDirectory(Program.LauncherDir);
         File.WriteAllLines(Path.Combine(Program.LauncherDir, "server.txt"), servers);
-        return Program.Root;
     }
 
     public static string Dir(string name)
