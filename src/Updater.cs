@@ -89,7 +89,8 @@ namespace EvmeVan.Launcher
                 foreach (var f in b.Value.Files)
                 {
                     var p = Path.Combine(b.Key, Win(f.Path));
-                    if (!local.ContainsKey(f.Sha256) && File.Exists(p) && new FileInfo(p).Length == f.Size) local[f.Sha256] = p;
+                    if (!File.Exists(p) || new FileInfo(p).Length != f.Size) continue;     // gone or changed here: neither it nor its chunks are used
+                    if (!local.ContainsKey(f.Sha256)) local[f.Sha256] = p;
                     if (f.Chunks != null) foreach (var c in f.Chunks)
                         if (!localChunks.ContainsKey(c.Hash)) localChunks[c.Hash] = new LocalChunk { File = p, Offset = c.Offset, Length = c.Length };
                 }
@@ -140,7 +141,7 @@ namespace EvmeVan.Launcher
                 var fx = f;
                 jobs.Add(delegate
                 {
-                    var tmp = Under(Staging, fx.Sha256 + ".part");
+                    var tmp = Under(Staging, fx.Sha256 + "." + m.Files.IndexOf(fx) + ".part");   // identical files each get their own
                     Retry(delegate
                     {
                         src.GetFile("builds/" + m.Build + "/" + fx.Path, tmp, fx.Size,

@@ -50,6 +50,23 @@ public class UpdaterTests
     }
 
     [Fact]
+    public void An_update_fetches_chunks_of_installed_files_that_are_gone_and_each_of_several_identical_new_files()
+    {
+        var server = Env.Dir("server");
+        var up = new Updater(Env.Dir("install"));
+        var game = Env.Game(4);
+        up.Install(Publish.Run(game, 1, server, null, null), new FolderSource(server), CancellationToken.None);
+        up.Prune();
+        File.Delete(Path.Combine(up.BuildDir(1), "pack.bin"));
+        var same = new byte[3 << 20];
+        new Random(5).NextBytes(same);
+        foreach (var n in new[] { "a.dat", "b.dat", "c.dat", "d.dat" }) File.WriteAllBytes(Path.Combine(game, n), same);
+        var m = Publish.Run(game, 2, server, null, null);
+        up.Install(m, new FolderSource(server), CancellationToken.None);
+        foreach (var f in m.Files) Assert.Equal(f.Sha256, Cdc.HashFile(Path.Combine(up.BuildDir(2), f.Path), false, null, null, null));
+    }
+
+    [Fact]
     public void A_bad_chunk_fails_the_download_and_the_next_run_resumes_with_what_was_kept()
     {
         var server = Env.Dir("server");
