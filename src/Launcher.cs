@@ -301,9 +301,8 @@ namespace EvmeVan.Launcher
             // A file longer than expected cannot be a prefix of the target, so it is deleted and
             // fetched from the start.
             if (have > size) { File.Delete(dest); have = 0; }
-            // This also returns without a request when size is 0 and no file exists, in which case
-            // dest is not created.
-            if (have == size) return; // an interrupted run got this far already
+            // An empty file that is not there yet is still fetched, so that dest exists.
+            if (have == size && File.Exists(dest)) return; // an interrupted run got this far already
             HttpWebRequest r = Req(rel, 15000);
             // Asks for everything from offset have to the end.
             if (have > 0) r.AddRange(have);

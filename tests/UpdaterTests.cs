@@ -139,7 +139,8 @@ public class UpdaterTests
                     var c = http.GetContext();
                     var range = c.Request.Headers["Range"];
                     asked.Add(range);
-                    var body = c.Request.Url.AbsolutePath == "/manifest.json" ? Encoding.UTF8.GetBytes("{}") : data;
+                    var path = c.Request.Url.AbsolutePath;
+                    var body = path == "/manifest.json" ? Encoding.UTF8.GetBytes("{}") : path.EndsWith("/empty") ? new byte[0] : data;
                     int from = 0;
                     if (ranges && range != null) { from = int.Parse(range.Substring(6).TrimEnd('-')); c.Response.StatusCode = 206; }
                     c.Response.OutputStream.Write(body, from, body.Length - from);
@@ -164,6 +165,10 @@ public class UpdaterTests
             File.WriteAllBytes(dest, data.Take(100000).ToArray());
             src.GetFile("builds/1/f.bin", dest, data.Length, null);
             Assert.Equal(data, File.ReadAllBytes(dest));
+
+            var empty = Path.Combine(Path.GetDirectoryName(dest), "empty.part");
+            src.GetFile("builds/1/empty", empty, 0, null);
+            Assert.Equal(0, new FileInfo(empty).Length);
         }
         finally { http.Stop(); }
     }
