@@ -268,7 +268,7 @@ namespace EvmeVan.Launcher {
             src.GetFile(m.Launcher.Path, tmp, m.Launcher.Size, null);
             if (Cdc.HashFile(tmp, false, null, null, null) != m.Launcher.Sha256) { File.Delete(tmp); SetStatus("The new launcher did not match its hash; keeping this one."); return; }
             Process.Start(tmp, "--replace \"" + Program.InstalledExe + "\" --pid " + Process.GetCurrentProcess().Id);
-            Ui(() => Close());
+            Ui(() => { worker.Join(); Close(); });       // this thread ends first, so closing does not take it for a running update
         }
 
         // The VC++ 2015-2022 runtime, which a fresh Windows may not have. The prerequisites
