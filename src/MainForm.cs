@@ -33,7 +33,7 @@ namespace EvmeVan.Launcher {
             status = new Slot(this);
             buildLbl = new Slot(this);
             bar = new Road(this);
-            Text = "EvmeVan 1.0.0";
+            Text = "EvmeVan " + Program.Version;
             ClientSize = new Size(640, 400);
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
@@ -41,14 +41,14 @@ namespace EvmeVan.Launcher {
             DoubleBuffered = true;
             BackColor = Theme.Night0;
             ForeColor = Theme.Ink;
-            Font = new Font("Georgia", 10);
+            Font = new Font(Theme.Serif, 10);
             try { Icon = Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location); } catch (Exception) { }
 
             closeBtn.Bounds = new Rectangle(608, 4, 26, 24); minBtn.Bounds = new Rectangle(580, 4, 26, 24);
             play.Bounds = new Rectangle(40, 316, 100, 38); host.Bounds = new Rectangle(150, 316, 80, 38);
             ip.Bounds = new Rectangle(IpBox.X + 10, IpBox.Y + 10, IpBox.Width - 20, 20);
             ip.Text = LoadSetting("last_ip"); ip.BorderStyle = BorderStyle.None; ip.BackColor = Theme.Field;
-            ip.ForeColor = Theme.Ink; ip.Font = new Font("Georgia", 11);
+            ip.ForeColor = Theme.Ink; ip.Font = new Font(Theme.Serif, 11);
             join.Bounds = new Rectangle(380, 316, 80, 38);
             retry.Bounds = new Rectangle(470, 314, 130, 18); prev.Bounds = new Rectangle(470, 338, 130, 18);
             logBtn.Bounds = new Rectangle(470, 362, 130, 18);
@@ -147,16 +147,16 @@ namespace EvmeVan.Launcher {
             var g = e.Graphics;
             g.DrawImageUnscaled(Sky(), 0, 0);
             Theme.Quality(g);
-            using (var f = new Font("Georgia", 7.5f)) Theme.Spaced(g, "EVMEVAN · LAUNCHER 1.0.0", f, Theme.GiltDim, 16, 11, 2.5f);
+            using (var f = new Font(Theme.Serif, 7.5f)) Theme.Spaced(g, "EVMEVAN · LAUNCHER " + Program.Version, f, Theme.GiltDim, 16, 11, 2.5f);
             int kind = BannerKind(status.Text);                  // 0 normal, 1 warning, 2 error
             using (var lg = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap }) {
                 string status = kind != 0 ? buildLbl.Text : this.status.Text;    // the build label gives way while there is news to carry
                 string build  = kind != 0 ? "" : buildLbl.Text;
                 if (!log.Visible) {
-                    using (var f = new Font("Georgia", 8)) Theme.Spaced(g, "THE GUILD HALL AWAITS", f, Theme.GiltDim, 40, 150, 6);
-                    using (var f = new Font("Georgia", 24, FontStyle.Bold)) Theme.Spaced(g, "THE EVMEVAN", f, Theme.Ink, 38, 168, 8);
+                    using (var f = new Font(Theme.Serif, 8)) Theme.Spaced(g, "THE GUILD HALL AWAITS", f, Theme.GiltDim, 40, 150, 6);
+                    using (var f = new Font(Theme.Serif, 24, FontStyle.Bold)) Theme.Spaced(g, "THE EVMEVAN", f, Theme.Ink, 38, 168, 8);
                 }
-                using (var f = new Font("Georgia", 13))
+                using (var f = new Font(Theme.Serif, 13))
                 using (var b = new SolidBrush(Theme.Ink)) g.DrawString(status, f, b, new RectangleF(40, 222, 560, 26), lg);
                 using (var p = new Pen(Theme.GiltSoft, 1.5f)) g.DrawLine(p, 40, 262, 600, 262);
                 if (busy && bar.Value > 0) {
@@ -164,14 +164,14 @@ namespace EvmeVan.Launcher {
                     using (var p = new Pen(Theme.GoTop, 2.5f)) g.DrawLine(p, 40, 262, fx, 262);
                     Theme.Diamond(g, fx, 262, 8, Theme.GoTop);
                 } else Theme.Diamond(g, 600, 262, 7, busy ? Theme.GiltDim : Theme.Gilt);
-                using (var f = new Font("Georgia", 10, FontStyle.Italic))
+                using (var f = new Font(Theme.Serif, 10, FontStyle.Italic))
                 using (var b = new SolidBrush(Theme.NightInk)) g.DrawString(build, f, b, new RectangleF(40, 274, 560, 22), lg);
 
                 // The host's address box.
                 using (var p = new Pen(ip.Focused ? Theme.Gilt : Theme.GiltSoft))
                 using (var b = new SolidBrush(Theme.Field)) { g.FillRectangle(b, IpBox); g.DrawRectangle(p, IpBox.X, IpBox.Y, IpBox.Width - 1, IpBox.Height - 1); }
                 if (ip.Text.Length == 0 && !ip.Focused)
-                    using (var f = new Font("Georgia", 9.5f, FontStyle.Italic))
+                    using (var f = new Font(Theme.Serif, 9.5f, FontStyle.Italic))
                     using (var b = new SolidBrush(Theme.Dim)) g.DrawString("host address", f, b, IpBox.X + 9, IpBox.Y + 11);
             }
             if (kind != 0) {
@@ -179,7 +179,7 @@ namespace EvmeVan.Launcher {
                 var warn = kind == 2 ? Theme.Bad : Theme.Gilt;
                 using (var bg = new SolidBrush(Color.FromArgb(kind == 2 ? 70 : 40, warn))) g.FillRectangle(bg, box);
                 using (var p = new Pen(warn)) { g.DrawLine(p, box.Left, box.Top, box.Right, box.Top); g.DrawLine(p, box.Left, box.Bottom, box.Right, box.Bottom); }
-                using (var f = new Font("Georgia", 9.5f, FontStyle.Italic))
+                using (var f = new Font(Theme.Serif, 9.5f, FontStyle.Italic))
                 using (var b = new SolidBrush(kind == 2 ? Theme.BadInk : Theme.Ink))
                 using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisWord })
                     g.DrawString(status.Text, f, b, new RectangleF(box.X + 10, box.Y, box.Width - 20, box.Height), sf);
@@ -239,8 +239,8 @@ namespace EvmeVan.Launcher {
                                       : "Could not reach the update server. Is Tailscale running and signed in, and did you accept the share?");
                     return;
                 }
-                if (m.Launcher != null && Program.CompareVersion(m.Launcher.Version, "1.0.0") > 0) { SelfUpdate(m, src); return; }
-                if (Program.CompareVersion(m.MinLauncher, "1.0.0") > 0) {
+                if (m.Launcher != null && Program.CompareVersion(m.Launcher.Version, Program.Version) > 0) { SelfUpdate(m, src); return; }
+                if (Program.CompareVersion(m.MinLauncher, Program.Version) > 0) {
                     SetStatus("This launcher is too old for the server (needs " + m.MinLauncher + "). Ask for a new one."); return;
                 }
                 if (m.Build == cur) { SetStatus("Up to date: build " + cur + "."); return; }
