@@ -21,7 +21,7 @@ namespace EvmeVan.Launcher
         public const int AvgSize = 1 << 20;
         public const int MaxSize = 4 << 20;
 
-        public const long ChunkFilesFrom = 4L << 20; // a file only uses chunks if it is bigger than this
+        public const long ChunkFilesFrom = 4L << 20; // a file uses chunks if it is at least this big
 
         // FastCDC's masks: a harder one (more bits) before AvgSize and an easier one
         // after it, so chunk sizes gather around the average.

@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 namespace EvmeVan.Launcher {
 
 public class Manifest {
-  public int Schema = 1, Cdc = 1;
+  public int Schema = 1, Cdc = EvmeVan.Launcher.Cdc.CdcVersion;
   public int Build;
   public string Created = "", Label = "", MinLauncher = "1.0.0", Prereq = "";
   public LauncherInfo Launcher;                                   // new launcher version
@@ -98,10 +98,10 @@ public class Manifest {
         f.Chunks = new List<Chunk>();
         long off = 0;
         foreach (object p in (System.Collections.IEnumerable)ch) {           // each chunk: ["hash", length]
-          var p2 = ((System.Collections.IEnumerable)p).Cast<object>().ToArray();
-          var c2 = new Chunk { Hash = p2[0].ToString(), Length = (int)L(p2[1]), Offset = off };
-          off += c2.Length;
-          f.Chunks.Add(c2);
+          var pair = ((System.Collections.IEnumerable)p).Cast<object>().ToArray();
+          var chunk = new Chunk { Hash = pair[0].ToString(), Length = (int)L(pair[1]), Offset = off };
+          off += chunk.Length;
+          f.Chunks.Add(chunk);
         }
         if (off != f.Size) throw new InvalidDataException("chunks of " + f.Path + " sum to " + off + ", not " + f.Size);
       }
@@ -132,12 +132,11 @@ public class Manifest {
       .ToList();
     foreach (var e in files) {
       var f = new FileEntry { Path = e.Rel, Size = new FileInfo(e.Full).Length };
-      bool chunked = f.Size >= 4L * 1024 * 1024;
+      bool chunked = f.Size >= EvmeVan.Launcher.Cdc.ChunkFilesFrom;
       if (chunked) f.Chunks = new List<Chunk>();
       var start = DateTime.UtcNow;
-      var cur = f;
       f.Sha256 = EvmeVan.Launcher.Cdc.HashFile(e.Full, chunked, f.Chunks,
-        onChunk == null ? null : new Action<Chunk, byte[], int>((c, b, o) => onChunk(cur, c, b, o)), null);
+        onChunk == null ? null : new Action<Chunk, byte[], int>((c, b, o) => onChunk(f, c, b, o)), null);
       if (chunked && log != null)
         log.WriteLine("  chunked {0}: {1:N0} MB, {2} chunks, {3:F1} s",
           e.Rel, f.Size / 1048576.0, f.Chunks.Count, (DateTime.UtcNow - start).TotalSeconds);
