@@ -155,7 +155,7 @@ namespace EvmeVan.Launcher
         /// <summary>
         /// Raises Click from code, but only while the button is enabled.
         /// </summary>
-        public void PerformClickOn() { if (Enabled) OnClick(EventArgs.Empty); }
+        public void PerformClick() { if (Enabled) OnClick(EventArgs.Empty); }
 
         protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
         /// <summary>

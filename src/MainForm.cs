@@ -58,7 +58,7 @@ namespace EvmeVan.Launcher {
             log.Font = new Font("Consolas", 8.5f); log.Visible = false;
             Controls.AddRange(new Control[] { minBtn, closeBtn, play, host, ip, join, prev, retry, logBtn, log });
             ip.GotFocus += (s, e) => Invalidate(IpBox); ip.LostFocus += (s, e) => Invalidate(IpBox);
-            ip.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return && join.Enabled) { e.SuppressKeyPress = true; join.PerformClickOn(); } };
+            ip.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return && join.Enabled) { e.SuppressKeyPress = true; join.PerformClick(); } };
             minBtn.Click += (s, e) => WindowState = FormWindowState.Minimized;
             closeBtn.Click += (s, e) => Close();
             logBtn.Click += (s, e) => { log.Visible = !log.Visible; logBtn.Text = log.Visible ? "Hide log" : "Show log"; Invalidate(); };

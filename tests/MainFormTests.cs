@@ -56,9 +56,9 @@ public class MainFormTests
         var f = Env.Open("Up to date: build 2.");
         Env.Pump(() => Env.Field<GiltButton>(f, "play").Enabled);
 
-        Env.Field<GiltButton>(f, "play").PerformClickOn();
+        Env.Field<GiltButton>(f, "play").PerformClick();
         Assert.True(Env.Pump(() => Started(2) == "Play"));
-        Env.Field<GiltButton>(f, "host").PerformClickOn();
+        Env.Field<GiltButton>(f, "host").PerformClick();
         Assert.True(Env.Pump(() => Started(2) == "Play\nHost"));
 
         var ip = Env.Field<TextBox>(f, "ip");
@@ -67,7 +67,7 @@ public class MainFormTests
         Assert.True(Env.Pump(() => Started(2) == "Play\nHost\nJoin 100.64.0.7"));
         Assert.Contains("last_ip=100.64.0.7", File.ReadAllLines(Path.Combine(Program.LauncherDir, "settings.txt")));
 
-        Env.Field<GiltButton>(f, "prev").PerformClickOn();
+        Env.Field<GiltButton>(f, "prev").PerformClick();
         Assert.True(Env.Pump(() => Started(1) == "Play"));
         Assert.Contains("started Play.bat from build 1", File.ReadAllText(Path.Combine(Program.Root, "logs", "launcher.log")));
         f.Close();
@@ -85,14 +85,14 @@ public class MainFormTests
         var log = Env.Field<TextBox>(f, "log");
         var logBtn = Env.Field<GiltButton>(f, "logBtn");
         Assert.False(log.Visible);
-        logBtn.PerformClickOn();
+        logBtn.PerformClick();
         Assert.True(log.Visible);
         Assert.Equal("Hide log", logBtn.Text);
         Assert.Contains("Could not reach", log.Text);
         Assert.Contains("Could not reach", File.ReadAllText(Path.Combine(Program.Root, "logs", "launcher.log")));
-        logBtn.PerformClickOn();
+        logBtn.PerformClick();
         Assert.Equal("Show log", logBtn.Text);
-        Env.Field<GiltButton>(f, "closeBtn").PerformClickOn();
+        Env.Field<GiltButton>(f, "closeBtn").PerformClick();
         Assert.True(f.IsDisposed);
     }
 
