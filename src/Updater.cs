@@ -102,14 +102,14 @@ namespace EvmeVan.Launcher
             var toFetch = new List<FileEntry>();                // new whole files
             var toAssemble = new List<FileEntry>();             // new files made of chunks
             var wanted = new Dictionary<string, int>();        // chunks to download: hash -> length
-            long fetchBytes = 0, reuseBytes = 0;
+            long fetchBytes = 0, newBytes = 0;
             foreach (var f in m.Files)
             {
                 var tmp = Under(part, Win(f.Path));
                 if (done.Contains(f.Path) && File.Exists(tmp)) continue;
-                string src2;
-                if (local.TryGetValue(f.Sha256, out src2)) { unchanged.Add(new KeyValuePair<FileEntry, string>(f, src2)); continue; }
-                reuseBytes += f.Size;
+                string existing;
+                if (local.TryGetValue(f.Sha256, out existing)) { unchanged.Add(new KeyValuePair<FileEntry, string>(f, existing)); continue; }
+                newBytes += f.Size;
                 if (f.Chunks == null) { toFetch.Add(f); fetchBytes += f.Size; continue; }
                 toAssemble.Add(f);
                 foreach (var c in f.Chunks)
@@ -119,7 +119,7 @@ namespace EvmeVan.Launcher
             Log("build " + m.Build + ": " + unchanged.Count + " files unchanged, "
                 + toFetch.Count + " to download whole, " + toAssemble.Count + " to assemble; " + Mb(fetchBytes) + " to download");
 
-            var need = (long)((fetchBytes + reuseBytes) * 1.1);
+            var need = (long)((fetchBytes + newBytes) * 1.1);
             var di = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(Root)));
             if (di.AvailableFreeSpace < need)
                 throw new UpdateException("not enough disk space on " + di.Name + ": need " + Mb(need) + ", free " + Mb(di.AvailableFreeSpace));
@@ -138,21 +138,20 @@ namespace EvmeVan.Launcher
             var jobs = new List<Action>();
             foreach (var f in toFetch)
             {
-                var fx = f;
                 jobs.Add(delegate
                 {
-                    var tmp = Under(Staging, fx.Sha256 + "." + m.Files.IndexOf(fx) + ".part");   // identical files each get their own
+                    var tmp = Under(Staging, f.Sha256 + "." + m.Files.IndexOf(f) + ".part");   // identical files each get their own
                     Retry(delegate
                     {
-                        src.GetFile("builds/" + m.Build + "/" + fx.Path, tmp, fx.Size,
+                        src.GetFile("builds/" + m.Build + "/" + f.Path, tmp, f.Size,
                             delegate(long n) { Report(ref got, n, fetchBytes, "Downloading"); });
-                        if (Sha(tmp) != fx.Sha256) { File.Delete(tmp); throw new IOException("hash mismatch on " + fx.Path); }
+                        if (Sha(tmp) != f.Sha256) { File.Delete(tmp); throw new IOException("hash mismatch on " + f.Path); }
                     });
-                    var dst2 = Under(part, Win(fx.Path));
-                    Directory.CreateDirectory(Path.GetDirectoryName(dst2));
-                    if (File.Exists(dst2)) File.Delete(dst2);
-                    File.Move(tmp, dst2);
-                    lock (done) MarkDone(doneList, done, fx.Path);
+                    var dst = Under(part, Win(f.Path));
+                    Directory.CreateDirectory(Path.GetDirectoryName(dst));
+                    if (File.Exists(dst)) File.Delete(dst);
+                    File.Move(tmp, dst);
+                    lock (done) MarkDone(doneList, done, f.Path);
                 });
             }
             foreach (var kv in wanted)
@@ -160,16 +159,16 @@ namespace EvmeVan.Launcher
                 var h = kv.Key; var len = kv.Value;
                 jobs.Add(delegate
                 {
-                    var dst2 = Under(Path.Combine(Staging, "chunks"), h);
-                    var tmp = dst2 + ".part";
+                    var dst = Under(Path.Combine(Staging, "chunks"), h);
+                    var tmp = dst + ".part";
                     Retry(delegate
                     {
                         src.GetFile("chunks/" + h.Substring(0, 2) + "/" + h, tmp, len,
                             delegate(long n) { Report(ref got, n, fetchBytes, "Downloading"); });
                         if (Sha(tmp) != h) { File.Delete(tmp); throw new IOException("hash mismatch on chunk " + h); }
                     });
-                    if (File.Exists(dst2)) File.Delete(dst2);
-                    File.Move(tmp, dst2);
+                    if (File.Exists(dst)) File.Delete(dst);
+                    File.Move(tmp, dst);
                 });
             }
             RunAll(jobs, ct);
@@ -180,9 +179,9 @@ namespace EvmeVan.Launcher
             foreach (var f in toAssemble)
             {
                 ct.ThrowIfCancellationRequested();
-                var dst2 = Under(part, Win(f.Path));
-                var tmp = dst2 + ".asm";
-                Directory.CreateDirectory(Path.GetDirectoryName(dst2));
+                var dst = Under(part, Win(f.Path));
+                var tmp = dst + ".asm";
+                Directory.CreateDirectory(Path.GetDirectoryName(dst));
                 var readers = new Dictionary<string, FileStream>();     // at most a couple of chunk-files
                 try
                 {
@@ -203,8 +202,8 @@ namespace EvmeVan.Launcher
                     }
                 }
                 finally { foreach (var r in readers.Values) r.Dispose(); }
-                if (File.Exists(dst2)) File.Delete(dst2);
-                File.Move(tmp, dst2);
+                if (File.Exists(dst)) File.Delete(dst);
+                File.Move(tmp, dst);
                 MarkDone(doneList, done, f.Path);
             }
 
