@@ -1,7 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace EvmeVan.Launcher {
 public interface ISource {

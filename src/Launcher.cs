@@ -8,7 +8,6 @@
  * whole files and reports the full size once.
  */
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -96,7 +95,7 @@ namespace EvmeVan.Launcher
         }
     }
 
-    // A hand-engraved box for a typed address — "where the real server is".
+    // A line of text the owner paints; each change repaints the owner.
     internal class Slot
     {
         private readonly System.Windows.Forms.Control owner;

@@ -150,14 +150,14 @@ namespace EvmeVan.Launcher {
             using (var f = new Font(Theme.Serif, 7.5f)) Theme.Spaced(g, "EVMEVAN · LAUNCHER " + Program.Version, f, Theme.GiltDim, 16, 11, 2.5f);
             int kind = BannerKind(status.Text);                  // 0 normal, 1 warning, 2 error
             using (var lg = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap }) {
-                string status = kind != 0 ? buildLbl.Text : this.status.Text;    // the build label gives way while there is news to carry
+                string headline = kind != 0 ? buildLbl.Text : status.Text;    // the build label gives way while there is news to carry
                 string build  = kind != 0 ? "" : buildLbl.Text;
                 if (!log.Visible) {
                     using (var f = new Font(Theme.Serif, 8)) Theme.Spaced(g, "THE GUILD HALL AWAITS", f, Theme.GiltDim, 40, 150, 6);
                     using (var f = new Font(Theme.Serif, 24, FontStyle.Bold)) Theme.Spaced(g, "THE EVMEVAN", f, Theme.Ink, 38, 168, 8);
                 }
                 using (var f = new Font(Theme.Serif, 13))
-                using (var b = new SolidBrush(Theme.Ink)) g.DrawString(status, f, b, new RectangleF(40, 222, 560, 26), lg);
+                using (var b = new SolidBrush(Theme.Ink)) g.DrawString(headline, f, b, new RectangleF(40, 222, 560, 26), lg);
                 using (var p = new Pen(Theme.GiltSoft, 1.5f)) g.DrawLine(p, 40, 262, 600, 262);
                 if (busy && bar.Value > 0) {
                     float fx = 40 + 560f * bar.Fraction;
